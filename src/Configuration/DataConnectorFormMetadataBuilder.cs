@@ -1,14 +1,14 @@
-using RallavikSystems.Em2s;
-using RallavikSystems.Em2s.Connectors.Database;
-using RallavikSystems.Em2s.Connectors.Database.Connection;
-using RallavikSystems.Em2s.Connectors.Database.DataProvider;
-using RallavikSystems.Em2s.Connectors.Em2sWebApi;
-using RallavikSystems.Em2s.Connectors.MessageBus;
-using RallavikSystems.Em2s.Connectors.MessageBus.RabbitMq;
-using RallavikSystems.Em2s.Connectors.Opc.HDA;
-using RallavikSystems.Em2s.Connectors.Opc.UA;
-using RallavikSystems.Em2s.Connectors.TextFile;
-using RallavikSystems.Em2s.TimeSeries;
+using FendaVia.Em2s;
+using FendaVia.Em2s.Connectors.Database;
+using FendaVia.Em2s.Connectors.Database.Connection;
+using FendaVia.Em2s.Connectors.Database.DataProvider;
+using FendaVia.Em2s.Connectors.Em2sWebApi;
+using FendaVia.Em2s.Connectors.MessageBus;
+using FendaVia.Em2s.Connectors.MessageBus.RabbitMq;
+using FendaVia.Em2s.Connectors.Opc.HDA;
+using FendaVia.Em2s.Connectors.Opc.UA;
+using FendaVia.Em2s.Connectors.TextFile;
+using FendaVia.Em2s.TimeSeries;
 using Lordetro.Em2s.Application.DataConnectors.Gateway;
 using Lordetro.Em2s.Application.DataConnectors.Json;
 using Lordetro.Em2s.Application.DataConnectors.Json.JsonDataDecoders.TimeSeriesDecoders;
@@ -33,7 +33,7 @@ internal class DataConnectorFormMetadataBuilder : IFormMetadataBuilder
     {
         // Alarm settings start from DisableAll. Only these six fields are declared as shown, and
         // any other property of the alarm type is left out.
-        service.ForType<RallavikSystems.Em2s.ConnectorFaultAlarms>(AllFieldsBehavior.DisableAll)
+        service.ForType<FendaVia.Em2s.ConnectorFaultAlarms>(AllFieldsBehavior.DisableAll)
            .Show(p => p.EnableAlarmGeneration)
            .Show(p => p.AlarmGenerationDelay)
            .Show(p => p.Name)
@@ -44,7 +44,7 @@ internal class DataConnectorFormMetadataBuilder : IFormMetadataBuilder
         // This registration is on the base connector type. Hiding the execution-fault time series
         // here applies wherever the base form is used; it is not repeated for each connector type
         // below.
-        service.ForType<RallavikSystems.Em2s.Connector>(AllFieldsBehavior.EnableAll)
+        service.ForType<FendaVia.Em2s.Connector>(AllFieldsBehavior.EnableAll)
             .Hide(p => p.ExecutionFaultTimeSeries);
 
         service.ForType<JsonDataConnector>(AllFieldsBehavior.EnableAll)
@@ -60,7 +60,7 @@ internal class DataConnectorFormMetadataBuilder : IFormMetadataBuilder
 
         // DataConnector is declared as a drop-down list, so it is picked from existing items
         // instead of being edited inline.
-        service.ForType<DataConnector>(AllFieldsBehavior.EnableAll)
+        service.ForType<FendaVia.Em2s.DataConnector>(AllFieldsBehavior.EnableAll)
             .AsDropDownList();
 
         // Text-file connectors need a provider, a backup path, a file pattern, a date-time column

@@ -1,9 +1,9 @@
 using System.Diagnostics.CodeAnalysis;
-using RallavikSystems.Em2s;
+using FendaVia.Em2s;
 using Lordetro.Em2s.Application.BuildingBlocks.Core;
 using Lordetro.Em2s.Configuration.Services;
 using Lordetro.Em2s.Configuration.Services.ConfigurationTree;
-using RallavikSystems.Em2s.Metadata;
+using FendaVia.Em2s.Metadata;
 
 namespace Lordetro.Em2s.Application.DataConnectors.Configuration
 {
@@ -28,7 +28,7 @@ namespace Lordetro.Em2s.Application.DataConnectors.Configuration
             service.IsNotNull(nameof(service));
 
             // If the model has no DataConnector type, the branch is skipped without error.
-            var type = metadata.Types.FirstOrDefault(t => t.ClrType == typeof(DataConnector));
+            var type = metadata.Types.FirstOrDefault(t => t.ClrType == typeof(FendaVia.Em2s.DataConnector));
             if (type == null)
             {
                 return;

@@ -1,14 +1,14 @@
-using RallavikSystems.Em2s;
-using RallavikSystems.Em2s.Connectors.Database;
-using RallavikSystems.Em2s.Connectors.Opc.HDA;
-using RallavikSystems.Em2s.Connectors.Opc.UA;
-using RallavikSystems.Em2s.Connectors.TextFile;
+using FendaVia.Em2s;
+using FendaVia.Em2s.Connectors.Database;
+using FendaVia.Em2s.Connectors.Opc.HDA;
+using FendaVia.Em2s.Connectors.Opc.UA;
+using FendaVia.Em2s.Connectors.TextFile;
 using Lordetro.Em2s.Configuration.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using Lordetro.Em2s.Configuration.Services;
 using Lordetro.Em2s.Application.DataConnectors.Gateway;
-using RallavikSystems.Em2s.Connectors.Em2sWebApi;
-using RallavikSystems.Em2s.TimeSeries;
+using FendaVia.Em2s.Connectors.Em2sWebApi;
+using FendaVia.Em2s.TimeSeries;
 
 namespace Lordetro.Em2s.Application.DataConnectors.Configuration
 {

@@ -1,4 +1,4 @@
-using RallavikSystems.Em2s;
+using FendaVia.Em2s;
 
 namespace Lordetro.Em2s.Application.DataConnectors.Gateway;
 
@@ -6,7 +6,7 @@ namespace Lordetro.Em2s.Application.DataConnectors.Gateway;
 /// Query passed to the provider on each acquisition; service lookups are forwarded to the
 /// acquisition context that triggered it.
 /// </summary>
-public record DataReadQuery : RallavikSystems.Em2s.IServiceProvider
+public record DataReadQuery : FendaVia.Em2s.IServiceProvider
 {
     public required string Connector { get; init; }
 

@@ -1,14 +1,14 @@
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
 using Microsoft.Extensions.Logging;
-using RallavikSystems.Em2s;
-using RallavikSystems.Em2s.Configuration;
-using RallavikSystems.Em2s.Runtime;
+using FendaVia.Em2s;
+using FendaVia.Em2s.Configuration;
+using FendaVia.Em2s.Runtime;
 namespace Lordetro.Em2s.Application.DataConnectors.Gateway;
 
 [DataContract(Name = "GatewayDataConnector", Namespace = "http://schemas.lordetro.com/em2s/application/1.0.0")]
 [LocalizableDisplayName(typeof(DataConnectoresResources), nameof(DataConnectoresResources.GatewayDataConnector))]
-public class GatewayDataConnector : RallavikSystems.Em2s.DataConnector
+public class GatewayDataConnector : FendaVia.Em2s.DataConnector
 {
     [DataMember(Name = nameof(Provider))]
     [ConfigurationPersistable]
@@ -69,7 +69,7 @@ public class GatewayDataConnector : RallavikSystems.Em2s.DataConnector
         }
     }
 
-    private string GenerateSubscriberIdentifier(RallavikSystems.Em2s.IServiceProvider context)
+    private string GenerateSubscriberIdentifier(FendaVia.Em2s.IServiceProvider context)
     {
         var runtimeApplicationInformation = context.GetService<IRuntimeApplicationInformation>();
 

@@ -1,6 +1,6 @@
 namespace Lordetro.Em2s.Application.DataConnectors.Gateway;
 
-using RallavikSystems.Em2s;
+using FendaVia.Em2s;
 using Lordetro.Em2s.Gateway.DataRead;
 
 /// <summary>

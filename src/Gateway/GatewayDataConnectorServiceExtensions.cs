@@ -1,9 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using MassTransit;
-using RallavikSystems.Em2s;
-using RallavikSystems.Em2s.Execution;
-using RallavikSystems.Em2s.Runtime;
+using FendaVia.Em2s;
+using FendaVia.Em2s.Execution;
+using FendaVia.Em2s.Runtime;
 using Lordetro.Em2s.Application.Configurator;
 using Lordetro.Em2s.Application.DataConnector;
 using Lordetro.Em2s.Gateway.Client.RabbitMq;

@@ -1,9 +1,9 @@
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
-using RallavikSystems.Em2s;
-using RallavikSystems.Em2s.Configuration;
-using RallavikSystems.Em2s.DataAnnotations;
-using RallavikSystems.Em2s.TimeSeries;
+using FendaVia.Em2s;
+using FendaVia.Em2s.Configuration;
+using FendaVia.Em2s.DataAnnotations;
+using FendaVia.Em2s.TimeSeries;
 using Lordetro.Em2s.Gateway.DataRead;
 
 
@@ -33,7 +33,7 @@ public class GatewayDataConnectorSource : TimeSeriesDataConnectorSource<double>
         set { DataConnectorReference.Instance = value; }
     }
 
-    protected override RallavikSystems.Em2s.DataConnector DataConnectorCore => DataConnector;
+    protected override FendaVia.Em2s.DataConnector DataConnectorCore => DataConnector;
 
     /// <summary>
     /// Persisted under the name "DataConnector", so the stored name matches the public property.

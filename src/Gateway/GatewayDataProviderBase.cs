@@ -2,8 +2,8 @@ using System.Diagnostics;
 using System.Runtime.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using RallavikSystems.Em2s;
-using RallavikSystems.Em2s.Execution;
+using FendaVia.Em2s;
+using FendaVia.Em2s.Execution;
 using Lordetro.Em2s.Gateway.DataRead;
 
 namespace Lordetro.Em2s.Application.DataConnectors.Gateway;
@@ -351,9 +351,9 @@ public abstract class GatewayDataProviderBase
 /// so it can be passed where an IServiceProvider is expected.
 /// </summary>
 public record GatewayDataProviderInitializationContext(
-    IServiceProvider ServiceProvider,
+    System.IServiceProvider ServiceProvider,
     GatewayDataConnector Connector,
-    ILogger<GatewayDataConnector> Logger) : IServiceProvider
+    ILogger<GatewayDataConnector> Logger) : System.IServiceProvider
 {
     /// <summary>
     /// Defaults to a token that never cancels when none is set.

@@ -20,7 +20,7 @@ namespace Lordetro.Em2s.Application.DataConnectors.Json
     /// <seealso cref="FendaVia.Em2s.DataConnector" />
     [DataContract(Name = "JsonDataConnector", Namespace = ApplicationNamespaces.ApplicationNamespace)]
     [LocalizableDisplayName(typeof(JsonDataConnectorResources), nameof(JsonDataConnectorResources.JsonDataConnector))]
-    public class JsonDataConnector : DataConnector
+    public class JsonDataConnector : FendaVia.Em2s.DataConnector
     {
         /// <summary>
         /// Gets or sets the data provider (how to get data).

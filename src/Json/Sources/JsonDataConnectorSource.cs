@@ -59,7 +59,7 @@ namespace Lordetro.Em2s.Application.DataConnectors.Json.Sources
         /// <summary>
         /// Lets the base class reach the connector through the same reference.
         /// </summary>
-        protected override DataConnector DataConnectorCore => DataConnector;
+        protected override FendaVia.Em2s.DataConnector DataConnectorCore => DataConnector;
 
         /// <summary>
         /// Gets or sets the reference to the data connector.

@@ -5,8 +5,8 @@ namespace Lordetro.Em2s.Application.DataConnectors.Json.JsonDataDecoders.TimeDec
 /// <summary>
 /// Gives a time decoder the service provider and the raw timestamp text.
 /// </summary>
-public class JsonTimeDecoderContext(IServiceProvider service, string stringDate)
+public class JsonTimeDecoderContext(FendaVia.Em2s.IServiceProvider service, string stringDate)
 {
-    public IServiceProvider Service => service;
+    public FendaVia.Em2s.IServiceProvider Service => service;
     public string StringDate => stringDate;
 }
