@@ -44,6 +44,7 @@ public class ModuleTests
         Assert.Contains(typeof(RabbitMqGatewayDataProvider), host.Configurator.Objects);
         Assert.NotNull(host.Provider.GetService<RabbitMqDataReadClient>());
         Assert.Null(host.Provider.GetService<IRabbitMqMessageBusConnectorManager>());
+        Assert.Contains(typeof(OpcUaConnector).Assembly, host.Initialization.Features.Options<TraceSourceAssemblies>());
 
         var certificates = host.Provider.GetRequiredService<OpcUaConnectorOptions>().OpcUaCertificates;
         Assert.Equal(("Plant", true, "/pki/peers"), (certificates.ApplicationName, certificates.AutoAcceptUntrustedCertificates, certificates.TrustedPeerCertificatesPath));
