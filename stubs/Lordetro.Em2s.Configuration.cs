@@ -4,6 +4,7 @@
 using System.Linq.Expressions;
 using FendaVia.Em2s;
 using Lordetro.Em2s.Configuration.ComponentModel;
+using Lordetro.Em2s.Configuration.Services;
 using Lordetro.Em2s.Configuration.Services.ConfigurationTree;
 
 namespace Lordetro.Em2s.Configuration.Services
@@ -126,11 +127,17 @@ namespace Lordetro.Em2s.Configuration.Services
 
             private IFormTypeMetadataBuilder<T> Add<TP>(Expression<Func<T, TP>> member, FieldDisplay display)
             {
-                var body = member.Body is UnaryExpression unary ? unary.Operand : member.Body;
-                form.Fields.Add(new FormField(((MemberExpression)body).Member.Name, display, sections.Count > 0 ? sections.Peek() : null));
+                form.Fields.Add(new FormField(MemberNames.Of(member), display, sections.Count > 0 ? sections.Peek() : null));
                 return this;
             }
         }
+    }
+
+    internal static class MemberNames
+    {
+        /// <summary>The name of the member a `p => p.X` lambda reads, through a boxing conversion too.</summary>
+        public static string Of(LambdaExpression member)
+            => ((MemberExpression)(member.Body is UnaryExpression unary ? unary.Operand : member.Body)).Member.Name;
     }
 
     public interface IMassEditTableMetadataBuilder
@@ -175,8 +182,7 @@ namespace Lordetro.Em2s.Configuration.ComponentModel
         {
             public IObjectColumnConverterBuilder<T> Add<TP>(Expression<Func<T, TP>> member, bool isDisplayed = false, bool isEditable = true)
             {
-                var body = member.Body is UnaryExpression unary ? unary.Operand : member.Body;
-                columns.Add(new MassEditColumn(((MemberExpression)body).Member.Name, isDisplayed, isEditable));
+                columns.Add(new MassEditColumn(MemberNames.Of(member), isDisplayed, isEditable));
                 return this;
             }
         }
