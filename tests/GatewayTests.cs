@@ -56,7 +56,7 @@ public class GatewayTests
     }
 
     [Fact]
-    public void Requests_are_merged_per_measure_and_each_source_gets_the_whole_collection()
+    public void Requests_are_merged_per_measure_and_each_source_keeps_its_own_window()
     {
         using var host = new ModuleHost();
         var (connector, sources) = ModuleTests.Gateway(host, "A", false, "m1", "m1", "m2");
@@ -72,7 +72,7 @@ public class GatewayTests
         Assert.Equal(
             [new MeasureRequestDto(new("m1"), T0, T0.AddMinutes(10)), new MeasureRequestDto(new("m2"), T0, T0.AddMinutes(1))],
             request.Measures);
-        Assert.Equal([2, 2, 1], results.Select(r => r.Samples.Count));
+        Assert.Equal([1.0, 2.0, 3.0], results.Select(r => Assert.Single(r.Samples).Value));
     }
 
     [Theory]

@@ -93,10 +93,9 @@ public abstract class GatewayDataProviderBase
                 "An unhandled exception occured during the Gateway Data Read request for {GatewayConnectorName}",
                 query.Connector);
 
-            // On any failure every source in the context gets an error, including sources of other
-            // types that were not part of this request, and an empty list is returned instead of
-            // rethrowing.
-            foreach (var source in acquisitionContext.Sources)
+            // On any failure every gateway source of this request gets an error, and an empty list
+            // is returned instead of rethrowing.
+            foreach (var source in acquisitionContext.Sources.Where(s => s.Source is GatewayDataConnectorSource))
             {
                 acquisitionContext.ReportError(source.TimeSeries, e);
             }
@@ -185,8 +184,8 @@ public abstract class GatewayDataProviderBase
             .ToDictionary(grp => grp.Key.Id, grp => grp.First());
 
         // Iterates the original per-source requests, not the merged ones, so every time series
-        // sharing a measure receives the same whole merged collection, including samples outside
-        // its own start and end.
+        // sharing a measure keeps only the samples of the merged collection within its own start
+        // and end.
         foreach (var (source, measureRequestDto) in requestItemsBySource)
         {
             dataByMeasure.TryGetValue(measureRequestDto.Measure.Id, out var samples);
@@ -201,6 +200,11 @@ public abstract class GatewayDataProviderBase
 
                 continue;
             }
+
+            samples = samples with
+            {
+                Values = samples.Values.Where(v => v.DateTime >= measureRequestDto.Start && v.DateTime <= measureRequestDto.End).ToArray()
+            };
 
             // An empty collection yields no samples for the source; it is reported as an error
             // only when its status also failed, otherwise it is just logged.
