@@ -70,10 +70,10 @@ public class JsonPathTimeSeriesDataDecoder : JsonTimeSeriesDataDecoderBase
             });
 
             logger.LogInformation("Filter json with " + FilterJsonPath);
-            var filteredJsonToken = jobject.SelectToken(FilterJsonPath);
+            var filteredJsonToken = jobject?.SelectToken(FilterJsonPath);
 
-            // A token with no children, such as a scalar, counts as no result, and the method
-            // returns an empty list with no per-path entries.
+            // An empty or null body, or a token with no children, such as a scalar, counts as no
+            // result, and the method returns an empty list with no per-path entries.
             if (filteredJsonToken is null || !filteredJsonToken.HasValues)
             {
                 logger.LogError("Filter json with " + FilterJsonPath + " give no token result");
