@@ -95,7 +95,7 @@ public abstract class GatewayDataProviderBase
 
             // On any failure every gateway source of this request gets an error, and an empty list
             // is returned instead of rethrowing.
-            foreach (var source in acquisitionContext.Sources.Where(s => s.Source is GatewayDataConnectorSource))
+            foreach (var source in requestItemsBySource.Keys)
             {
                 acquisitionContext.ReportError(source.TimeSeries, e);
             }
