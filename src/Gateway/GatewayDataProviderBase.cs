@@ -35,8 +35,8 @@ public abstract class GatewayDataProviderBase
         // one source appearing twice would throw.
         var requestItemsBySource = query.AcquisitionContext.Sources
             .Where(s => s.Source is GatewayDataConnectorSource)
-            .Select(s => (new MeasureRequestDto(((GatewayDataConnectorSource)s.Source!).GetMeasureDto(), s.StartTime, s.EndTime), (GatewayDataConnectorSource)s.Source!))
-            .ToDictionary(s => s.Item2, s => s.Item1);
+            .Select(s => (Request: new MeasureRequestDto(((GatewayDataConnectorSource)s.Source!).GetMeasureDto(), s.StartTime, s.EndTime), Source: (GatewayDataConnectorSource)s.Source!))
+            .ToDictionary(s => s.Source, s => s.Request);
 
         try
         {
@@ -307,20 +307,18 @@ public abstract class GatewayDataProviderBase
         // kept.
         return samples.Values
             .GroupBy(v => v.DateTime.RoundToSeconds())
-            .Select(grp => (grp.Key, grp.MaxBy(s => s.DateTime)))
+            .Select(grp => (grp.Key, Latest: grp.MaxBy(s => s.DateTime)))
             .Select(
-                grp =>
+                bucket =>
                 {
-                    var item2 = grp.Item2;
-
                     // A sample counts as numeric only when it has a value and no string value;
                     // anything else becomes a missing sample at that second rather than being
                     // dropped.
-                    return item2 is { Value: not null, StringValue: null }
+                    return bucket.Latest is { Value: not null, StringValue: null }
                             ? new DataConnectorAcquiredDataSample<double>(
-                                DateTime.SpecifyKind(grp.Key, DateTimeKind.Unspecified),
-                                grp.Item2.Value.Value)
-                            : DataConnectorAcquiredDataSample<double>.CreateMissing(grp.Key)
+                                DateTime.SpecifyKind(bucket.Key, DateTimeKind.Unspecified),
+                                bucket.Latest.Value.Value)
+                            : DataConnectorAcquiredDataSample<double>.CreateMissing(bucket.Key)
                         ;
                 })
             .ToArray();

@@ -50,9 +50,8 @@ namespace Lordetro.Em2s.Application.DataConnectors.Gateway
             var rabbitMqReadDataClient = scope.ServiceProvider.GetRequiredService<RabbitMqDataReadClient>();
             // The token comes from the acquisition context, so cancelling the acquisition cancels
             // the gateway read.
-            var result = await rabbitMqReadDataClient.ReadDataAsync(request, GetTargetInstanceKey(),
+            return await rabbitMqReadDataClient.ReadDataAsync(request, GetTargetInstanceKey(),
                 acquisitionContext.CancellationToken);
-            return result;
         }
 
         /// <summary>
