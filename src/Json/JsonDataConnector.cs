@@ -53,13 +53,13 @@ namespace Lordetro.Em2s.Application.DataConnectors.Json
             var acquisitionResults = new List<DataConnectorAcquiredDataSamples>();
             // Blocks on the asynchronous provider because OnAcquire is synchronous; every source's
             // result is fetched in one provider call.
-            var acquisitionResult = AsyncHelper.RunSynchronously(() => Provider.AcquireAsync(context));
+            var providerResults = AsyncHelper.RunSynchronously(() => Provider.AcquireAsync(context));
             // Each configured source is handled on its own, so one failing source does not stop
             // the others.
             foreach (var source in context.Sources.Select(s => s.Source))
             {
                 // Check if we received results for a specific source
-                var providerResult = acquisitionResult.SingleOrDefault(result => result.Source == source);
+                var providerResult = providerResults.SingleOrDefault(result => result.Source == source);
                 if (providerResult is null)
                 {
                     // A source with no provider result is reported and skipped; no samples are
@@ -118,7 +118,7 @@ namespace Lordetro.Em2s.Application.DataConnectors.Json
         {
             // A source of another type, or one with no selected path, yields the empty string,
             // which matches only a decoded path whose name is empty.
-            var jsonDataConnectorSource = (source as JsonDataConnectorSource);
+            var jsonDataConnectorSource = source as JsonDataConnectorSource;
             if (jsonDataConnectorSource == null)
             {
                 logger.LogWarning("The source " + source.TimeSeries.Name + " is not a Json Data Connector Source");

@@ -20,7 +20,7 @@ namespace Lordetro.Em2s.Application.DataConnectors.Json.Providers
         {
             // Both arguments are checked before either is assigned, so a result with a null source
             // or stream is never created.
-            ValidationHelper.IsNotNull<DeferredStreamContent>(jsonStream, nameof(jsonStream));
+            ValidationHelper.IsNotNull(jsonStream, nameof(jsonStream));
             ValidationHelper.IsNotNull(dataConnectorTimeSeriesSource, nameof(dataConnectorTimeSeriesSource));
 
             // The stream is kept unread; it is read only when the decoder calls Value.

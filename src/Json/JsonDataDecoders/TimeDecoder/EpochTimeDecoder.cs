@@ -32,14 +32,12 @@ public class EpochTimeDecoder : JsonResultTimeDecoder
 
     private DateTime ParseUnixTime(long unixTime, bool isMilliseconds)
     {
-        var dateTime = TimeOrigin;
-
         // With seconds, 86400 gives 1970-01-02; with milliseconds, the same number gives
         // 1970-01-01 00:01:26.4.
-        return !isMilliseconds ? dateTime.AddSeconds(unixTime) : dateTime.AddMilliseconds(unixTime);
+        return !isMilliseconds ? TimeOrigin.AddSeconds(unixTime) : TimeOrigin.AddMilliseconds(unixTime);
     }
 
     [DataMember(Name = "TimeOrigin"), Required, ConfigurationPersistable]
     [LocalizableDisplayName(typeof(JsonDataConnectorResources), nameof(JsonDataConnectorResources.TimeOrigin))]
-    public DateTime TimeOrigin { get; set; } = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    public DateTime TimeOrigin { get; set; } = DateTime.UnixEpoch;
 }

@@ -51,7 +51,7 @@ public class JsonPathTimeSeriesDataDecoder : JsonTimeSeriesDataDecoderBase
 
         var logger = context.Service.GetService<ILogger<JsonPathTimeSeriesDataDecoder>>();
 
-        var resultMemory = new List<JsonValuePathAcquiredDataSamples>();
+        var results = new List<JsonValuePathAcquiredDataSamples>();
 
         // Declared outside the try so the catch can put the raw content in its error message.
         string jsonContent = string.Empty;
@@ -99,16 +99,16 @@ public class JsonPathTimeSeriesDataDecoder : JsonTimeSeriesDataDecoderBase
                 {
                     logger.LogWarning(
                         "Timestamps and values where not retrieved correctly. Create result with no data samples");
-                    resultMemory.Add(new JsonValuePathAcquiredDataSamples(valuePath,
+                    results.Add(new JsonValuePathAcquiredDataSamples(valuePath,
                         Array.Empty<DataConnectorAcquiredDataSample<double>>()));
                     continue;
                 }
 
-                resultMemory.Add(new JsonValuePathAcquiredDataSamples(valuePath,
+                results.Add(new JsonValuePathAcquiredDataSamples(valuePath,
                     CreateDataSamples(context.Service, timestamps, values, logger)));
             }
 
-            return resultMemory;
+            return results;
         }
         catch (JsonReaderException rex)
         {
